@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace Tornetec.Regfree.Utilities
+{
+    class RessourceEnumerator
+    {
+        private const uint LoadLibraryAsDatafile = 0x00000002;
+
+        List<Ressource> resources = new List<Ressource>();
+
+        public RessourceEnumerator(string dllName)
+        {
+            this.DllName = dllName;
+            this.ReadResources();
+        }
+
+        public string DllName { get; private set; }
+
+        public Ressource[] Resources
+        {
+            get
+            {
+                return this.resources.ToArray();
+            }
+        }
+
+        private static bool ResourceTypeCallBack(IntPtr moduleHandle, IntPtr resourceType, IntPtr additionalParam)
+        {
+            return NativeMethods.EnumResourceNames(moduleHandle, resourceType, ResourceNameCallBack, additionalParam);
+        }
+
+        private static bool ResourceNameCallBack(IntPtr moduleHandle, IntPtr resourceType, IntPtr resourceName, IntPtr additionalParam)
+        {
+            return NativeMethods.EnumResourceLanguages(moduleHandle, resourceType, resourceName, ResourceLanguageCallBack, additionalParam);
+        }
+
+        private static bool ResourceLanguageCallBack(IntPtr moduleHandle, IntPtr resourceType, IntPtr resourceName, ushort languageId, IntPtr additionalParam)
+        {
+            GCHandle plist = (GCHandle)additionalParam;
+
+            List<Ressource> resources = (List<Ressource>)plist.Target;
+
+            String name = "Not defined";
+
+            if (NativeMethods.IsIntResource(resourceName))
+            {
+                name = ((int)resourceName).ToString();
+            }
+            else
+            {
+                name = Marshal.PtrToStringAuto(resourceName);
+            }
+
+            String type = "Not defined";
+
+            if (NativeMethods.IsIntResource(resourceType))
+            {
+                type = ((NativeMethods.ResourceType)(int)resourceType).ToString();
+            }
+            else
+            {
+                type = Marshal.PtrToStringAuto(resourceType);
+            }
+
+            resources.Add(new Ressource() { Name = name, RessourceType = type, Language = languageId });
+
+            return true;
+        }
+
+        private void ReadResources()
+        {
+            IntPtr libraryHandle = IntPtr.Zero;
+
+            libraryHandle = NativeMethods.LoadLibraryEx(this.DllName, IntPtr.Zero, LoadLibraryAsDatafile);
+            NativeMethods.HandleResourceResult(libraryHandle);
+
+            GCHandle plist = GCHandle.Alloc(this.resources);
+
+            try
+            {
+                NativeMethods.EnumResourceTypes(libraryHandle, ResourceTypeCallBack, (IntPtr)plist);
+
+            }
+            finally
+            {
+                NativeMethods.FreeLibrary(libraryHandle);
+                plist.Free();
+            }
+        }
+    }
+}
