@@ -7,10 +7,6 @@ using System.Runtime.InteropServices;
 namespace Tornetec.Regfree.Utilities
 {
   /// <summary>
-  /// indicates the type of the assembly
-  /// </summary>
-  public enum AssemblyType{Executable, Dll, Unknown}
-  /// <summary>
   /// ManifestAssembly introduces basic functionality to
   /// handle common stuff for DLL and for EXE, e.g.
   /// check if an assembly is valid (has a manifest)

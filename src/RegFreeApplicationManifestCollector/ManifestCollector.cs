@@ -90,6 +90,22 @@ namespace Tornetec.Regfree.Utilities
     /// Control behavior while creating new manifest
     /// </summary>
     public ManifestCreationType NewManifestBehavior { get; set; }
+
+    /// <summary>
+    /// Indicates if the existing manifest is kept and extended (true) or replaced by a new one
+    /// holding only the collected dependencies (false)
+    /// </summary>
+    public bool ManifestMerge { get; set; }
+
+    /// <summary>
+    /// Indicates if regasm is run on the calling thread instead of the thread pool
+    /// </summary>
+    public bool UseRegAsmSynchronous { get; set; }
+
+    /// <summary>
+    /// Indicates if regasm writes a registry script beside the assembly instead of registering it
+    /// </summary>
+    public bool CreateRegfiles { get; set; }
     /// <summary>
     /// A list of assemblies to be excluded
     /// </summary>
@@ -125,7 +141,7 @@ namespace Tornetec.Regfree.Utilities
         if (mainAssembly.CheckIfPatchable(out reason))
         {
           if ( mainAssembly.IsValid
-             | ( mainAssembly.HasNoManifest & ( ManifestCreationType.None != this.NewManifestBehavior) ) )
+             | ( mainAssembly.HasNoManifest & ( ManifestCreationType.Add != this.NewManifestBehavior) ) )
           {
             this.ReportProgress("Patching {0}", mainAssembly.FileName);
             this.CollectAssemblyManifests();
@@ -184,6 +200,10 @@ namespace Tornetec.Regfree.Utilities
         {
           manifestCollector.ReportProgress("Registering assembly '{0}'", assemblyPath);
           p.StartInfo.Arguments = string.Format("\"{0}\"", assemblyPath);
+          if (manifestCollector.CreateRegfiles)
+          {
+            p.StartInfo.Arguments += string.Format(" /regfile:\"{0}.reg\"", Path.ChangeExtension(assemblyPath, null));
+          }
         }
         else
         {
@@ -227,9 +247,13 @@ namespace Tornetec.Regfree.Utilities
     private void Patch(MainManifestAssembly mainAssembly)
     {
       if (mainAssembly.IsValid |
-          (mainAssembly.HasNoManifest & (ManifestCreationType.None != this.NewManifestBehavior)))
+          (mainAssembly.HasNoManifest & (ManifestCreationType.Add != this.NewManifestBehavior)))
       {
         ThreadPool.SetMinThreads(5, 5);
+        if (!this.ManifestMerge || mainAssembly.HasNoManifest)
+        {
+          mainAssembly.CreateNewManifest();
+        }
         if (!this.ExternalManifestEnabled)
         {
           this.RegisterAssemblies();
@@ -327,7 +351,14 @@ namespace Tornetec.Regfree.Utilities
           {
             this.regasmThreadsRunning++;
           }
-          ThreadPool.QueueUserWorkItem(new WaitCallback(ManifestCollector.RegasmWorker), new object[] { this, item.FileName, doRegister });
+          if (this.UseRegAsmSynchronous)
+          {
+            ManifestCollector.RegasmWorker(new object[] { this, item.FileName, doRegister });
+          }
+          else
+          {
+            ThreadPool.QueueUserWorkItem(new WaitCallback(ManifestCollector.RegasmWorker), new object[] { this, item.FileName, doRegister });
+          }
           item.IsRegistered = doRegister;
         }
       }
@@ -358,6 +389,9 @@ namespace Tornetec.Regfree.Utilities
       {
         Dictionary<string, List<string>> storedAssemblies = new Dictionary<string, List<string>>();
         this.UpdateAssemblies = false;
+        this.validAssemblies.Clear();
+        this.registeredAssemblies.Clear();
+        this.unregisteredAssemblies.Clear();
         this.ReportProgress("Collecting manifests in {0}", this.SearchPath);
         if (null != this.IdentifiedFiles)
         {

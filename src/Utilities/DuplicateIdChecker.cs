@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-namespace torneTec.Regfree.Utilities {
+namespace Tornetec.Regfree.Utilities {
     class EntryMapping {
         private String checkedValue;
         private List<String> entries;

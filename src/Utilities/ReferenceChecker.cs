@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text;
 
-namespace torneTec.Regfree.Utilities {
+namespace Tornetec.Regfree.Utilities {
     class ReferenceChecker : IEnumerable<EntryMapping> {
         private String name;
         private String refrenceName;

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace torneTec.Regfree.Utilities
+namespace Tornetec.Regfree.Utilities
 {
     /// <summary>
     /// Holding native functions for resource modification.

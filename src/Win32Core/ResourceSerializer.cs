@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
 
-namespace torneTec.Regfree.Utilities
+namespace Tornetec.Regfree.Utilities
 {
     /// <summary>
     /// Tool class to write ressources to a portable executable file.

@@ -6,27 +6,6 @@ using System.Runtime.InteropServices;
 namespace torneTec.Regfree.Utilities
 {
     /// <summary>
-    /// Description of ressource for ressource enumeration.
-    /// </summary>
-    internal struct Ressource
-    {
-        /// <summary>
-        /// Gets or sets type of ressource type to enumerate.
-        /// </summary>
-        public string RessourceType { get; set; }
-
-        /// <summary>
-        /// Gets or sets name of ressource type to enumerate.
-        /// </summary>
-        public string Name { get; set; }
-
-        /// <summary>
-        /// Gets or sets langauge of ressource type to enumerate.
-        /// </summary>
-        public uint Language { get; set; }
-    }
-
-    /// <summary>
     /// Enumerator for binary resources within given file.
     /// </summary>
     internal class RessourceEnumerator

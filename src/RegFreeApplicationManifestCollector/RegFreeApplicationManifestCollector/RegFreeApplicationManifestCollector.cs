@@ -18,7 +18,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
         {
             FileFilter = FileFilterExe;
             CreateManifestFileName = string.Empty;
-            MsilLevel = MsilLevels.None;
+            MsilLevel = MsilLevels.OSDefault;
             CreateRegfile = false;
             PatchConfigurationFile = null;
             UseRegAsmSynchronous = false;
@@ -292,7 +292,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
                                     // filename found
                                     var configFileInfo = new FileInfo(nextArg);
                                     var dir = Path.GetDirectoryName(nextArg);
-                                    if (null != dir)
+                                    if (!string.IsNullOrEmpty(dir))
                                     {
                                         var directory = new DirectoryInfo(dir);
                                         if (!directory.Exists)
@@ -430,7 +430,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
                 warnings.Append(message);
                 warnings.Append("\n");
             }
-            if (type == ResultType.Information && !Quiet && Verbose)
+            if (type == ResultType.Info && !Quiet && Verbose)
             {
                 Console.WriteLine(message);
             }

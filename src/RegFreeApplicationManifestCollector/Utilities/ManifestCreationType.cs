@@ -3,19 +3,19 @@ namespace Tornetec.Regfree.Utilities
     /// <summary>
     /// Defines how a manifest is read.
     /// </summary>
-    enum ManifestCreationType
+    public enum ManifestCreationType
     {
         /// <summary>
-        /// No manifest is rewritten or generated.
+        /// Dependencies are added to an existing manifest only; a file without manifest is ignored.
         /// </summary>
-        None,
+        Add,
         /// <summary>
-        /// Assume an externaly present manifest is stored in RT_MANIFEST and add it to the executable
+        /// A file without manifest gets a new manifest written beside it as external manifest file.
         /// </summary>
-        External,
+        New,
         /// <summary>
-        /// Create the manifest by introspecting the assembly.
+        /// A file without manifest gets a new manifest embedded as RT_MANIFEST resource.
         /// </summary>
-        Internal
+        NewEmbedded
     }
 }

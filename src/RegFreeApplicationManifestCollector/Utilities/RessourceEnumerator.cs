@@ -4,6 +4,27 @@ using System.Runtime.InteropServices;
 
 namespace Tornetec.Regfree.Utilities
 {
+    /// <summary>
+    /// Description of ressource for ressource enumeration.
+    /// </summary>
+    internal struct Ressource
+    {
+        /// <summary>
+        /// Gets or sets type of ressource type to enumerate.
+        /// </summary>
+        public string RessourceType { get; set; }
+
+        /// <summary>
+        /// Gets or sets name of ressource type to enumerate.
+        /// </summary>
+        public string Name { get; set; }
+
+        /// <summary>
+        /// Gets or sets langauge of ressource type to enumerate.
+        /// </summary>
+        public uint Language { get; set; }
+    }
+
     class RessourceEnumerator
     {
         private const uint LoadLibraryAsDatafile = 0x00000002;

@@ -675,4 +675,522 @@ namespace Microsoft.Manifest {
             }
         }
     }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="urn:schemas-microsoft-com:asm.v1", IsNullable=false)]
+    public class assembly {
+        
+        private assemblyIdentity[] assemblyIdentityField;
+        
+        private @file[] fileField;
+        
+        private comInterfaceExternalProxyStub[] comInterfaceExternalProxyStubField;
+        
+        private dependency[] dependencyField;
+        
+        private clrClass[] clrClassField;
+        
+        private clrSurrogate[] clrSurrogateField;
+        
+        private trustInfo[] trustInfoField;
+        
+        private manifestversion manifestVersionField;
+        
+        [System.Xml.Serialization.XmlElementAttribute("assemblyIdentity")]
+        public assemblyIdentity[] assemblyIdentity {
+            get {
+                return this.assemblyIdentityField;
+            }
+            set {
+                this.assemblyIdentityField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("file")]
+        public @file[] file {
+            get {
+                return this.fileField;
+            }
+            set {
+                this.fileField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("comInterfaceExternalProxyStub")]
+        public comInterfaceExternalProxyStub[] comInterfaceExternalProxyStub {
+            get {
+                return this.comInterfaceExternalProxyStubField;
+            }
+            set {
+                this.comInterfaceExternalProxyStubField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("dependency")]
+        public dependency[] dependency {
+            get {
+                return this.dependencyField;
+            }
+            set {
+                this.dependencyField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("clrClass")]
+        public clrClass[] clrClass {
+            get {
+                return this.clrClassField;
+            }
+            set {
+                this.clrClassField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("clrSurrogate")]
+        public clrSurrogate[] clrSurrogate {
+            get {
+                return this.clrSurrogateField;
+            }
+            set {
+                this.clrSurrogateField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("trustInfo", typeof(trustInfo), Namespace="urn:schemas-microsoft-com:asm.v2")]
+        [System.Xml.Serialization.XmlElementAttribute("trustInfo", typeof(trustInfoV3), Namespace="urn:schemas-microsoft-com:asm.v3")]
+        public trustInfo[] trustInfo {
+            get {
+                return this.trustInfoField;
+            }
+            set {
+                this.trustInfoField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public manifestversion manifestVersion {
+            get {
+                return this.manifestVersionField;
+            }
+            set {
+                this.manifestVersionField = value;
+            }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public class assemblyIdentity {
+        
+        private string nameField;
+        
+        private string versionField;
+        
+        private string typeField;
+        
+        private string processorArchitectureField;
+        
+        private string publicKeyTokenField;
+        
+        private string languageField;
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string name {
+            get {
+                return this.nameField;
+            }
+            set {
+                this.nameField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string version {
+            get {
+                return this.versionField;
+            }
+            set {
+                this.versionField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string type {
+            get {
+                return this.typeField;
+            }
+            set {
+                this.typeField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string processorArchitecture {
+            get {
+                return this.processorArchitectureField;
+            }
+            set {
+                this.processorArchitectureField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string publicKeyToken {
+            get {
+                return this.publicKeyTokenField;
+            }
+            set {
+                this.publicKeyTokenField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string language {
+            get {
+                return this.languageField;
+            }
+            set {
+                this.languageField = value;
+            }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public class @file {
+        
+        private comClass[] comClassField;
+        
+        private typelib[] typelibField;
+        
+        private comInterfaceProxyStub[] comInterfaceProxyStubField;
+        
+        private windowClass[] windowClassField;
+        
+        private string nameField;
+        
+        private hashalg hashalgField;
+        
+        private bool hashalgFieldSpecified;
+        
+        [System.Xml.Serialization.XmlElementAttribute("comClass")]
+        public comClass[] comClass {
+            get {
+                return this.comClassField;
+            }
+            set {
+                this.comClassField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("typelib")]
+        public typelib[] typelib {
+            get {
+                return this.typelibField;
+            }
+            set {
+                this.typelibField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("comInterfaceProxyStub")]
+        public comInterfaceProxyStub[] comInterfaceProxyStub {
+            get {
+                return this.comInterfaceProxyStubField;
+            }
+            set {
+                this.comInterfaceProxyStubField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("windowClass")]
+        public windowClass[] windowClass {
+            get {
+                return this.windowClassField;
+            }
+            set {
+                this.windowClassField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string name {
+            get {
+                return this.nameField;
+            }
+            set {
+                this.nameField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public hashalg hashalg {
+            get {
+                return this.hashalgField;
+            }
+            set {
+                this.hashalgField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlIgnoreAttribute()]
+        public bool hashalgSpecified {
+            get {
+                return this.hashalgFieldSpecified;
+            }
+            set {
+                this.hashalgFieldSpecified = value;
+            }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public class comClass {
+        
+        private object[] versiondependendprogidsField;
+        
+        private string clsidField;
+        
+        private string threadingModelField;
+        
+        private string progidField;
+        
+        private string tlbidField;
+        
+        private string descriptionField;
+        
+        private string miscStatusField;
+        
+        private string miscStatusIconField;
+        
+        private string miscStatusContentField;
+        
+        private string miscStatusDocprintField;
+        
+        private string miscStatusThumbnailField;
+        
+        [System.Xml.Serialization.XmlElementAttribute("progid")]
+        public object[] versiondependendprogids {
+            get {
+                return this.versiondependendprogidsField;
+            }
+            set {
+                this.versiondependendprogidsField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string clsid {
+            get {
+                return this.clsidField;
+            }
+            set {
+                this.clsidField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string threadingModel {
+            get {
+                return this.threadingModelField;
+            }
+            set {
+                this.threadingModelField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string progid {
+            get {
+                return this.progidField;
+            }
+            set {
+                this.progidField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string tlbid {
+            get {
+                return this.tlbidField;
+            }
+            set {
+                this.tlbidField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string description {
+            get {
+                return this.descriptionField;
+            }
+            set {
+                this.descriptionField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string miscStatus {
+            get {
+                return this.miscStatusField;
+            }
+            set {
+                this.miscStatusField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string miscStatusIcon {
+            get {
+                return this.miscStatusIconField;
+            }
+            set {
+                this.miscStatusIconField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string miscStatusContent {
+            get {
+                return this.miscStatusContentField;
+            }
+            set {
+                this.miscStatusContentField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string miscStatusDocprint {
+            get {
+                return this.miscStatusDocprintField;
+            }
+            set {
+                this.miscStatusDocprintField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string miscStatusThumbnail {
+            get {
+                return this.miscStatusThumbnailField;
+            }
+            set {
+                this.miscStatusThumbnailField = value;
+            }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public class comInterfaceProxyStub {
+        
+        private string iidField;
+        
+        private string nameField;
+        
+        private string tlbidField;
+        
+        private string proxyStubClsid32Field;
+        
+        private string numMethodsField;
+        
+        private string baseInterfaceField;
+        
+        private string threadingModelField;
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string iid {
+            get {
+                return this.iidField;
+            }
+            set {
+                this.iidField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string name {
+            get {
+                return this.nameField;
+            }
+            set {
+                this.nameField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string tlbid {
+            get {
+                return this.tlbidField;
+            }
+            set {
+                this.tlbidField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string proxyStubClsid32 {
+            get {
+                return this.proxyStubClsid32Field;
+            }
+            set {
+                this.proxyStubClsid32Field = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string numMethods {
+            get {
+                return this.numMethodsField;
+            }
+            set {
+                this.numMethodsField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string baseInterface {
+            get {
+                return this.baseInterfaceField;
+            }
+            set {
+                this.baseInterfaceField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string threadingModel {
+            get {
+                return this.threadingModelField;
+            }
+            set {
+                this.threadingModelField = value;
+            }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+    [System.SerializableAttribute()]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true)]
+    public class comInterfaceExternalProxyStub : comInterfaceProxyStub {
+    }
 }
