@@ -8,7 +8,7 @@ namespace Tornetec.Regfree.Utilities
     /// <summary>
     /// Holding native functions for resource modification.
     /// </summary>
-    internal class NativeMethods
+    internal partial class NativeMethods
     {
         #region Native methods constants as defined in Winbase.h, LibLoaderAPI.h and kernel32.dll
 
@@ -252,6 +252,7 @@ namespace Tornetec.Regfree.Utilities
         internal static extern IntPtr LoadLibrary(
             string fileName);
 
+#if !REGFREE_STUBS
         /// <summary>
         /// Load Win32 module into current process address space and retrieve the handle as base for reading resources
         /// <para/>
@@ -364,6 +365,7 @@ namespace Tornetec.Regfree.Utilities
             int language,
             Byte[] data,
             int dataBytes);
+#endif
 
         /// <summary>
         /// Add a relative path with a base path.
@@ -415,6 +417,7 @@ namespace Tornetec.Regfree.Utilities
 
         #endregion callback delegate declarations
 
+#if !REGFREE_STUBS
         /// <summary>
         /// Enumerate ressource types of given module .
         /// </summary>
@@ -450,11 +453,13 @@ namespace Tornetec.Regfree.Utilities
         /// <returns>True if function successfully execute. Otherwise false.</returns>
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         internal static extern bool EnumResourceLanguages(IntPtr moduleHandle, IntPtr ressourceType, IntPtr resourceName, EnumResLangDelegate enumFunc, IntPtr param);
+#endif
 
         #endregion Enumeration methods defined in kernel32.dll
 
         #region mscoree.dll
 
+#if !REGFREE_STUBS
         /// <summary>
         /// Verifies the strong name signature for the specified strong-named assembly.
         /// </summary>
@@ -468,6 +473,7 @@ namespace Tornetec.Regfree.Utilities
           [MarshalAs(UnmanagedType.LPWStr)] string wszFilePath,
           [MarshalAs(UnmanagedType.Bool)] bool fForceVerification,
           [MarshalAs(UnmanagedType.Bool)] ref bool pfWasVerified);
+#endif
 
         #endregion mscoree.dll
 
