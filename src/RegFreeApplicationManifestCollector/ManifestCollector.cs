@@ -418,6 +418,7 @@ namespace Tornetec.Regfree.Utilities
                   if (dllAssembly.HasInternalManifest && dllAssembly.IsManaged)
                   {
                     this.CheckRegistration(dllAssembly, ref doRegister, ref doUnregister);
+                    dllAssembly.IsRegistered = doUnregister;
                     if (doRegister)
                       this.registeredAssemblies.Add(dllAssembly);
                     if (doUnregister)

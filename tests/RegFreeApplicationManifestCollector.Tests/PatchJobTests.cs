@@ -9,13 +9,13 @@ using Xunit;
 namespace RegFreeApplicationManifestCollector.Tests
 {
     /// <summary>
-    /// The patch and check jobs, run as Program runs them on copies of the native test data.
+    /// Jobs run as Program runs them on copies of the native test data.
     /// </summary>
-    public class PatchJobTests : IDisposable
+    public abstract class JobTests : IDisposable
     {
         private readonly string directory = Directory.CreateTempSubdirectory("regfree").FullName;
 
-        public PatchJobTests()
+        protected JobTests()
         {
             CopyTestData(Path.Combine(AppContext.BaseDirectory, "TestData"), directory);
         }
@@ -35,28 +35,35 @@ namespace RegFreeApplicationManifestCollector.Tests
             }
         }
 
-        private string PathOf(string name)
+        protected string PathOf(string name)
         {
             return Path.Combine(directory, name);
         }
 
-        private string Run(params string[] args)
+        protected string Run(params string[] args)
         {
             string output = CommandLineTests.RunProgram(out int exitCode, Array.ConvertAll(args, arg => File.Exists(PathOf(arg)) || Directory.Exists(PathOf(arg)) ? CommandLineTests.Relative(PathOf(arg)) : arg));
             Assert.Equal(0, exitCode);
             return output;
         }
 
-        private assembly Embedded(string name)
+        protected assembly Embedded(string name)
         {
             return AssemblyConverter.FromByteArray(ResourceSerializer.ReadResource(PathOf(name), NativeMethods.RESOURCE_ID_APPLICATION_MANIFEST, NativeMethods.RT_MANIFEST));
         }
 
-        private static string[] DependencyNames(assembly manifest)
+        protected static string[] DependencyNames(assembly manifest)
         {
             return manifest.dependency.Select(item => item.dependentAssembly.assemblyIdentity.name).OrderBy(name => name).ToArray();
         }
 
+    }
+
+    /// <summary>
+    /// The patch and check jobs.
+    /// </summary>
+    public class PatchJobTests : JobTests
+    {
         [Fact]
         public void DefaultAddsEachComDllOnceToTheEmbeddedManifest()
         {

@@ -18,3 +18,7 @@ dll ComLibA
 dll ComLibB sub/
 dll ComLibC
 $CC -nostdlib -s -shared -e DllMainCRTStartup -o native/Plain.dll comlib.c
+# the managed COM DLL, with the .NET SDK
+dotnet build managed/ManagedCom.csproj -c Release -o managed/bin >/dev/null
+cp managed/bin/ManagedCom.dll managed/
+rm -r managed/bin managed/obj
