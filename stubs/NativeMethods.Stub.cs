@@ -48,7 +48,7 @@ namespace Tornetec.Regfree.Utilities
 
         internal static IntPtr LoadLibraryEx(string fileName, IntPtr fileHandle, uint flags)
         {
-            return Open(fileName, false);
+            return Open(fileName);
         }
 
         internal static void FreeLibrary(IntPtr ptr)
@@ -106,7 +106,7 @@ namespace Tornetec.Regfree.Utilities
 
         internal static IntPtr BeginUpdateResource(string fileName, bool deleteExistingResource)
         {
-            IntPtr update = Open(fileName, true);
+            IntPtr update = Open(fileName);
             if (IntPtr.Zero != update && deleteExistingResource)
             {
                 Image(update).Resources = null;
@@ -121,8 +121,8 @@ namespace Tornetec.Regfree.Utilities
             {
                 image.Resources = new ResourceDirectory(0u);
             }
-            ResourceDirectory names = Directory(image.Resources, (uint)ressourceType, null != data);
-            ResourceDirectory languages = Directory(names, (uint)name, null != data);
+            ResourceDirectory names = SubDirectory(image.Resources, (uint)ressourceType, null != data);
+            ResourceDirectory languages = SubDirectory(names, (uint)name, null != data);
             if (null == data)
             {
                 if (null == languages || !languages.Entries.Any(entry => entry.Id == (uint)language))
@@ -253,7 +253,7 @@ namespace Tornetec.Regfree.Utilities
             return pfWasVerified;
         }
 
-        private static IntPtr Open(string fileName, bool forUpdate)
+        private static IntPtr Open(string fileName)
         {
             if (!File.Exists(fileName))
             {
@@ -334,9 +334,9 @@ namespace Tornetec.Regfree.Utilities
             return directory.Entries.OfType<ResourceDirectory>().FirstOrDefault(entry => string.Equals(entry.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
-        private static ResourceDirectory Directory(ResourceDirectory directory, uint id, bool create)
+        private static ResourceDirectory SubDirectory(ResourceDirectory directory, uint id, bool create)
         {
-            ResourceDirectory found = null == directory ? null : FindDirectory(directory, new IntPtr(id));
+            ResourceDirectory found = FindDirectory(directory, new IntPtr(id));
             if (null == found && create)
             {
                 found = new ResourceDirectory(id);
