@@ -140,7 +140,10 @@ namespace RegFreeApplicationManifestCollector.Tests
             File.Copy(PathOf("ComLibA.dll"), Path.Combine(other, "ComLibA.dll"));
             File.WriteAllText(PathOf("list.rfc"), string.Join(Environment.NewLine, CommandLineTests.Relative(PathOf("app.exe")), CommandLineTests.Relative(Path.Combine(other, "app.exe"))), Encoding.Unicode);
 
-            Run("/configfile", "list.rfc", "/nocheck");
+            string checkedOutput = Run("/configfile", "list.rfc", "/verbose");
+            string usedByOther = checkedOutput.Substring(checkedOutput.IndexOf("Used assemblies for " + Path.Combine(other, "app.exe")));
+            Assert.Contains(Path.Combine(other, "ComLibA.dll"), usedByOther);
+            Assert.DoesNotContain(PathOf("ComLibC.dll"), usedByOther);
 
             Assert.Equal(new[] { "ComLibA", "ComLibB", "ComLibC", "Microsoft.Windows.Common-Controls" }, DependencyNames(Embedded("app.exe")));
             Assert.Equal(new[] { "ComLibA", "Microsoft.Windows.Common-Controls" }, DependencyNames(Embedded(Path.Combine("other", "app.exe"))));

@@ -27,6 +27,7 @@ namespace Tornetec.Regfree.Utilities
 		/// </summary>
 		public void Check()
 		{
+			dependendFiles.Clear();
 			if (!string.IsNullOrEmpty(AssemblyUsed))
 			{
 				FileInfo mainFile = new FileInfo(this.AssemblyUsed);
