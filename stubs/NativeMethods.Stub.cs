@@ -358,9 +358,12 @@ namespace Tornetec.Regfree.Utilities
             foreach (IResourceEntry entry in directory.Entries.ToList())
             {
                 IntPtr idOrName = null == entry.Name ? new IntPtr(entry.Id) : Marshal.StringToHGlobalAuto(entry.Name);
-                lock (openImages)
+                if (null != entry.Name)
                 {
-                    enumeratedNames[idOrName] = entry.Name;
+                    lock (openImages)
+                    {
+                        enumeratedNames[idOrName] = entry.Name;
+                    }
                 }
                 try
                 {
