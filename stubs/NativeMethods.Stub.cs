@@ -114,15 +114,15 @@ namespace Tornetec.Regfree.Utilities
             return update;
         }
 
-        internal static bool UpdateResource(IntPtr update, int ressourceType, int name, int language, Byte[] data, int dataBytes)
+        internal static bool UpdateResource(IntPtr update, IntPtr ressourceType, IntPtr name, int language, Byte[] data, int dataBytes)
         {
             PEImage image = Image(update);
             if (null == image.Resources)
             {
                 image.Resources = new ResourceDirectory(0u);
             }
-            ResourceDirectory names = SubDirectory(image.Resources, (uint)ressourceType, null != data);
-            ResourceDirectory languages = SubDirectory(names, (uint)name, null != data);
+            ResourceDirectory names = SubDirectory(image.Resources, ressourceType, null != data);
+            ResourceDirectory languages = SubDirectory(names, name, null != data);
             if (null == data)
             {
                 if (null == languages || !languages.Entries.Any(entry => entry.Id == (uint)language))
@@ -133,11 +133,11 @@ namespace Tornetec.Regfree.Utilities
                 languages.RemoveEntry((uint)language);
                 if (0 == languages.Entries.Count)
                 {
-                    names.RemoveEntry((uint)name);
+                    names.Entries.Remove(languages);
                 }
                 if (0 == names.Entries.Count)
                 {
-                    image.Resources.RemoveEntry((uint)ressourceType);
+                    image.Resources.Entries.Remove(names);
                 }
                 return true;
             }
@@ -334,12 +334,12 @@ namespace Tornetec.Regfree.Utilities
             return directory.Entries.OfType<ResourceDirectory>().FirstOrDefault(entry => string.Equals(entry.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
-        private static ResourceDirectory SubDirectory(ResourceDirectory directory, uint id, bool create)
+        private static ResourceDirectory SubDirectory(ResourceDirectory directory, IntPtr idOrName, bool create)
         {
-            ResourceDirectory found = FindDirectory(directory, new IntPtr(id));
+            ResourceDirectory found = FindDirectory(directory, idOrName);
             if (null == found && create)
             {
-                found = new ResourceDirectory(id);
+                found = IsIntResource(idOrName) ? new ResourceDirectory((uint)idOrName) : new ResourceDirectory(Marshal.PtrToStringUni(idOrName));
                 directory.InsertOrReplaceEntry(found);
             }
             return found;

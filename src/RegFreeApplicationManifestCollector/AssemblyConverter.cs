@@ -246,6 +246,7 @@ namespace torneTec.Regfree.Utilities
             manifestDoc.XmlResolver = null;
             manifestDoc.Load(xmlReader);
             manifestDoc.Schemas = schemaSet;
+            manifestDoc.Validate(new ValidationEventHandler(ValidationHandler));
 
             if (errorsCount > 0)
             {

@@ -352,8 +352,8 @@ namespace Tornetec.Regfree.Utilities
         }
         else
         {
-          architecture = "x86";
-          type = this.IsManaged ? "msil" : "win32";
+          architecture = this.IsManaged ? "msil" : "x86";
+          type = "win32";
           version = this.FileVersion;
           name = System.IO.Path.GetFileNameWithoutExtension(this.FileName);
           publickey = string.Empty;

@@ -259,9 +259,9 @@ namespace torneTec.RegFreeApplicationManifestCollector
                     }
                     else
                     {
-                        WriteResultFile(warnings, fi.DirectoryName, "RegFreeWarnings.txt", false);
                         exportedDirectories.Add(fi.DirectoryName);
                     }
+                    WriteResultFile(warnings, fi.DirectoryName, "RegFreeWarnings.txt", skipFile);
                     WriteResultFile(errors, fi.DirectoryName, "RegFreeErrors.txt", skipFile);
                 }
                 ShowProgress(string.Format("Finished {0}.", fi.FullName));

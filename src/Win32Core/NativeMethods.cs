@@ -360,8 +360,8 @@ namespace Tornetec.Regfree.Utilities
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         internal static extern bool UpdateResource(
             IntPtr update,
-            int ressourceType,
-            int name,
+            IntPtr ressourceType,
+            IntPtr name,
             int language,
             Byte[] data,
             int dataBytes);

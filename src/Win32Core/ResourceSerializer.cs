@@ -73,7 +73,7 @@ namespace Tornetec.Regfree.Utilities
             }
             finally
             {
-                if (customResourceType.ToInt32() != 0)
+                if (customResourceType != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(customResourceType);
                 }
@@ -137,7 +137,7 @@ namespace Tornetec.Regfree.Utilities
                     ressourceList = NativeMethods.BeginUpdateResource(fileName, false);
                     NativeMethods.HandleResourceResult(ressourceList);
 
-                    result = NativeMethods.UpdateResource(ressourceList, (int)ressourceTypePtr, (int)resourceIdPtr, langId, null, 0);
+                    result = NativeMethods.UpdateResource(ressourceList, ressourceTypePtr, resourceIdPtr, langId, null, 0);
                     NativeMethods.HandleResourceResult(result);
 
                     result = NativeMethods.EndUpdateResource(ressourceList, false);
@@ -148,7 +148,7 @@ namespace Tornetec.Regfree.Utilities
                 ressourceList = NativeMethods.BeginUpdateResource(fileName, false);
                 NativeMethods.HandleResourceResult(ressourceList);
 
-                result = NativeMethods.UpdateResource(ressourceList, (int)ressourceTypePtr, (int)resourceIdPtr, langId, resource, resource.Length);
+                result = NativeMethods.UpdateResource(ressourceList, ressourceTypePtr, resourceIdPtr, langId, resource, resource.Length);
                 NativeMethods.HandleResourceResult(result);
 
                 result = NativeMethods.EndUpdateResource(ressourceList, false);
@@ -205,7 +205,7 @@ namespace Tornetec.Regfree.Utilities
             }
             finally
             {
-                if (customResourceType.ToInt32() != 0)
+                if (customResourceType != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(customResourceType);
                 }

@@ -88,6 +88,11 @@ namespace RegFreeApplicationManifestCollector.Tests
 
             Assert.Equal(exe, File.ReadAllBytes(PathOf("ext.exe")));
             Assert.Equal(new[] { "ComLibA", "ComLibB", "ComLibC" }, DependencyNames(AssemblyConverter.FromFile(PathOf("ext.exe.manifest"))));
+
+            using (File.Open(PathOf("ext.exe.manifest"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Contains("Ignoring " + PathOf("ext.exe") + " since", Run("ext.exe", "/verbose", "/nocheck"));
+            }
         }
 
         [Fact]
@@ -166,10 +171,35 @@ namespace RegFreeApplicationManifestCollector.Tests
             Assert.Contains("Missing Proxies references found\n\t{C3C3C3C3-0000-4000-8000-0000000000EE} used by:", warnings);
             Assert.Contains("Global dependency not searched:\tMicrosoft.Windows.Common-Controls", warnings);
 
+            // app.exe and ext.exe both use ComLibC.dll: the warnings of the later one are kept too
+            Run(".", "/verbose");
+            Assert.Equal(2, File.ReadAllText(PathOf("RegFreeWarnings.txt")).Split("Missing Proxies references found").Length - 1);
+
             File.Delete(PathOf("ComLibC.dll"));
             File.Delete(PathOf("bare.exe"));
             Run(".", "/dependency");
             Assert.False(File.Exists(PathOf("RegFreeErrors.txt")));
+        }
+
+        [Fact]
+        public void ResourceOfANamedTypeIsReadAndWrittenBack()
+        {
+            byte[] typelib = ResourceSerializer.ReadResource(PathOf("ComLibA.dll"), 1, "TYPELIB");
+            Assert.StartsWith("MSFT", Encoding.ASCII.GetString(typelib));
+
+            ResourceSerializer.WriteRessource(PathOf("ComLibA.dll"), typelib.Reverse().ToArray(), 1, "TYPELIB");
+
+            Assert.Equal(typelib.Reverse().ToArray(), ResourceSerializer.ReadResource(PathOf("ComLibA.dll"), 1, "TYPELIB"));
+            Assert.Equal("ComLibA", AssemblyConverter.FromByteArray(ResourceSerializer.ReadResource(PathOf("ComLibA.dll"), 2, NativeMethods.RT_MANIFEST)).assemblyIdentity[0].name);
+        }
+
+        [Fact]
+        public void ManagedAssemblyWithoutManifestDependsAsMsilWin32Assembly()
+        {
+            assemblyIdentity identity = new DllAssemblyManifest(new FileInfo(typeof(JobTests).Assembly.Location)).AsIdenity;
+
+            Assert.Equal("win32", identity.type);
+            Assert.Equal("msil", identity.processorArchitecture);
         }
 
         [Fact]

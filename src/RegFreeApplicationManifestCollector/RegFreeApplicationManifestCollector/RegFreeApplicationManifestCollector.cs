@@ -649,12 +649,12 @@ namespace Tornetec.RegFreeApplicationManifestCollector
                     }
                     else
                     {
-                        // write warnings only once a directory
-                        if (WriteWarnings)
-                        {
-                            WriteResultFile(warnings, Path.GetDirectoryName(fileUsed), "RegFreeWarnings.txt", false);
-                        }
                         errorFileDirectories.Add(Path.GetDirectoryName(fileUsed));
+                    }
+                    // write warnings to separate file
+                    if (WriteWarnings)
+                    {
+                        WriteResultFile(warnings, Path.GetDirectoryName(fileUsed), "RegFreeWarnings.txt", appendErrorFile);
                     }
                     // write errors to separate file
                     WriteResultFile(errors, Path.GetDirectoryName(fileUsed), "RegFreeErrors.txt", appendErrorFile);

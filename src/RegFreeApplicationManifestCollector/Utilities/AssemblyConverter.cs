@@ -185,6 +185,14 @@ namespace Tornetec.Regfree.Utilities
             {
                 errorReason = e.Message;
             }
+            catch (IOException e)
+            {
+                errorReason = e.Message;
+            }
+            catch (UnauthorizedAccessException e)
+            {
+                errorReason = e.Message;
+            }
             return currentAssembly;
         }
 
