@@ -323,15 +323,20 @@ namespace Tornetec.Regfree.Utilities
             {
                 return directory.Entries.OfType<ResourceDirectory>().FirstOrDefault(entry => null == entry.Name && entry.Id == (uint)idOrName);
             }
-            string name;
+            string name = NameOf(idOrName);
+            return directory.Entries.OfType<ResourceDirectory>().FirstOrDefault(entry => string.Equals(entry.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The name behind a pointer that is no integer id: a name being enumerated, or a UTF-16 name as the callers allocate it.
+        /// </summary>
+        private static string NameOf(IntPtr name)
+        {
             lock (openImages)
             {
-                if (!enumeratedNames.TryGetValue(idOrName, out name))
-                {
-                    name = Marshal.PtrToStringUni(idOrName);
-                }
+                string enumerated;
+                return enumeratedNames.TryGetValue(name, out enumerated) ? enumerated : Marshal.PtrToStringUni(name);
             }
-            return directory.Entries.OfType<ResourceDirectory>().FirstOrDefault(entry => string.Equals(entry.Name, name, StringComparison.OrdinalIgnoreCase));
         }
 
         private static ResourceDirectory SubDirectory(ResourceDirectory directory, IntPtr idOrName, bool create)
@@ -339,7 +344,7 @@ namespace Tornetec.Regfree.Utilities
             ResourceDirectory found = FindDirectory(directory, idOrName);
             if (null == found && create)
             {
-                found = IsIntResource(idOrName) ? new ResourceDirectory((uint)idOrName) : new ResourceDirectory(Marshal.PtrToStringUni(idOrName));
+                found = IsIntResource(idOrName) ? new ResourceDirectory((uint)idOrName) : new ResourceDirectory(NameOf(idOrName));
                 directory.InsertOrReplaceEntry(found);
             }
             return found;
