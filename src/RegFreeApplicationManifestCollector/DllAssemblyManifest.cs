@@ -46,7 +46,7 @@ namespace Tornetec.Regfree.Utilities
     /// <summary>
     /// Check type of underlaying manifest
     /// </summary>
-    protected override uint ManifestType{get{return 2;}}
+    protected override uint ManifestType{get{return NativeMethods.RESOURCE_ID_ASSEMBLY_MANIFEST;}}
     /// <summary>
     /// Write a relativ manifest into the folder of the main assembly
     /// if the appended relativ path is not the same as the containing

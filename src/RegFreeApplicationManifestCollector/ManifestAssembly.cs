@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using Microsoft.Manifest;
+using System.Reflection.PortableExecutable;
 using System.Runtime.InteropServices;
 
 namespace Tornetec.Regfree.Utilities
@@ -166,7 +167,7 @@ namespace Tornetec.Regfree.Utilities
       currentAssembly = null;
       reason = string.Empty;
 
-      byte[] content = ResourceSerializer.ReadResource(this.FileName, this.ManifestType, 24);
+      byte[] content = ResourceSerializer.ReadResource(this.FileName, this.ManifestType, NativeMethods.RT_MANIFEST);
       if (null != content)
       {
         retval = true;
@@ -255,8 +256,8 @@ namespace Tornetec.Regfree.Utilities
         {
           if (header.ClrHeader.cb != 0)
           {
-            this.IsManaged = ((header.ClrHeader.Flags & 1) == 1);
-            this.IsSigned = (header.ClrHeader.Flags & 8) == 8;
+            this.IsManaged = ((header.ClrHeader.Flags & CorFlags.ILOnly) == CorFlags.ILOnly);
+            this.IsSigned = (header.ClrHeader.Flags & CorFlags.StrongNameSigned) == CorFlags.StrongNameSigned;
           }
         }
       }

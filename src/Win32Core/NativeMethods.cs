@@ -484,7 +484,7 @@ namespace Tornetec.Regfree.Utilities
         /// <returns>True if id resource is integer resource. Otherwise false.</returns>
         internal static bool IsIntResource(IntPtr Value)
         {
-            return ((ulong)Value >> FILE_ATTRIBUTE_DIRECTORY) == 0;
+            return ((ulong)Value >> 16) == 0;
         }
 
         #region native helpers

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using CorFlags = System.Reflection.PortableExecutable.CorFlags;
 using Microsoft.Manifest;
 using Tornetec.Regfree.Utilities;
 using Xunit;
@@ -76,7 +77,7 @@ namespace RegFreeApplicationManifestCollector.Tests
             {
                 Assert.True(managed.IsValid);
                 Assert.Equal(72u, managed.ClrHeader.cb);
-                Assert.Equal(1u, managed.ClrHeader.Flags & 1);
+                Assert.Equal(CorFlags.ILOnly, managed.ClrHeader.Flags & CorFlags.ILOnly);
             }
             string text = Path.GetTempFileName();
             File.WriteAllText(text, "no PE image");

@@ -15,9 +15,9 @@ namespace Tornetec.Regfree.Utilities
         public uint cb;
 
         /// <summary>
-        /// Runtime flags, e.g. 1 IL only, 8 strong name signed.
+        /// Runtime flags, e.g. IL only, strong name signed.
         /// </summary>
-        public uint Flags;
+        public CorFlags Flags;
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ namespace Tornetec.Regfree.Utilities
                     this.ClrHeader = new ClrHeaderInfo
                     {
                         cb = this.reader.GetEntireImage().GetReader(headers.CorHeaderStartOffset, 4).ReadUInt32(),
-                        Flags = (uint)headers.CorHeader.Flags
+                        Flags = headers.CorHeader.Flags
                     };
                 }
                 this.IsValid = true;
