@@ -168,8 +168,8 @@ namespace torneTec.Regfree.Utilities
 
                 manifestContent = sb.ToString();
 
-                string name2;
-                assembly dependency = AssemblyConverter.TryToAssembly(manifestContent, out name2);
+                string errorReason;
+                assembly dependency = AssemblyConverter.TryToAssembly(manifestContent, out errorReason);
                 if (dependencyInfo != null && dependency.file != null)
                 {
                     foreach (file assemblyFile in dependency.file)

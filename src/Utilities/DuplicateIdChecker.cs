@@ -25,7 +25,7 @@ namespace Tornetec.Regfree.Utilities {
 
     class DuplicateIdChecker : IEnumerable<EntryMapping> {
         String name;
-        private Dictionary<String, List<String>> duplicateResults = new Dictionary<string, List<string>>();
+        private Dictionary<String, List<String>> idMapping = new Dictionary<string, List<string>>();
         private Dictionary<String, List<String>> duplicatesMapping = new Dictionary<string, List<string>>();
         private String lineEnding = "\n";
         private bool hasInconsitency;
@@ -77,11 +77,11 @@ namespace Tornetec.Regfree.Utilities {
 
                 builder.AppendFormat("All {0}{1}", name, LineEnding);
 
-                List<String> keys = new List<String>(duplicateResults.Keys);
+                List<String> keys = new List<String>(idMapping.Keys);
                 keys.Sort();
                 foreach (var key in keys) {
                     builder.AppendFormat("'{0}': ", key);
-                    foreach (var innerValue in duplicateResults[key]) {
+                    foreach (var innerValue in idMapping[key]) {
                         FileInfo fileInfo = new FileInfo(innerValue);
 
                         builder.AppendFormat("{0}", fileInfo.Name);
@@ -95,13 +95,13 @@ namespace Tornetec.Regfree.Utilities {
 
         public void Add(String key, String item) {
             if(key != null) {
-                if (!duplicateResults.ContainsKey(key))
-                    duplicateResults.Add(key, new List<string>());
+                if (!idMapping.ContainsKey(key))
+                    idMapping.Add(key, new List<string>());
 
-                duplicateResults[key].Add(item);
+                idMapping[key].Add(item);
 
                 if (!HasInconsistency)
-                    HasInconsistency = !(duplicateResults[key].Count == 1);
+                    HasInconsistency = !(idMapping[key].Count == 1);
             }
         }
 
@@ -117,7 +117,7 @@ namespace Tornetec.Regfree.Utilities {
         #region ---- IEnumerable ----
 
         IEnumerator IEnumerable.GetEnumerator() {
-            return ( new EntryEnumerator(duplicateResults));
+            return ( new EntryEnumerator(idMapping));
         }
 
         #endregion
@@ -126,7 +126,7 @@ namespace Tornetec.Regfree.Utilities {
             if (HasInconsistency) {
                 duplicatesMapping = new Dictionary<string, List<string>>();
 
-                foreach (KeyValuePair<String, List<String>> entry in duplicateResults) {
+                foreach (KeyValuePair<String, List<String>> entry in idMapping) {
                     if (entry.Value.Count != 1) {
                         if (!duplicatesMapping.ContainsKey(entry.Key))
                             duplicatesMapping[entry.Key] = new List<string>();

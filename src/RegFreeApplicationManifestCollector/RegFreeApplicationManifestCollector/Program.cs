@@ -98,15 +98,15 @@ namespace Tornetec.RegFreeApplicationManifestCollector
             }
             var copyrightString = string.Empty;
             var versionString = string.Empty;
-            var attributes = executingAssembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false);
-            var customAttributes = executingAssembly.GetCustomAttributes(typeof(AssemblyFileVersionAttribute), false);
-            if (attributes.Length > 0)
+            var copyrightAttributes = executingAssembly.GetCustomAttributes(typeof(AssemblyCopyrightAttribute), false);
+            var versionAttributes = executingAssembly.GetCustomAttributes(typeof(AssemblyFileVersionAttribute), false);
+            if (copyrightAttributes.Length > 0)
             {
-                copyrightString = ((AssemblyCopyrightAttribute)attributes[0]).Copyright;
+                copyrightString = ((AssemblyCopyrightAttribute)copyrightAttributes[0]).Copyright;
             }
-            if (customAttributes.Length > 0)
+            if (versionAttributes.Length > 0)
             {
-                versionString = ((AssemblyFileVersionAttribute)customAttributes[0]).Version;
+                versionString = ((AssemblyFileVersionAttribute)versionAttributes[0]).Version;
             }
             Console.WriteLine(Resources.ProgramLogo, applicationName, versionString, copyrightString);
         }

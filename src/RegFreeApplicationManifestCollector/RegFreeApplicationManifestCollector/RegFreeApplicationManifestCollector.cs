@@ -242,7 +242,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
                         case ParameterVersion:
                             ShowVersion = true;
                             break;
-                        case Parameterquiet:
+                        case ParameterQuiet:
                             Quiet = true;
                             break;
                         case ParameterNoCheck:
@@ -490,17 +490,16 @@ namespace Tornetec.RegFreeApplicationManifestCollector
                 return;
             }
             // write text build as warning and error
-            string fileFullName;
-            fileFullName = string.Join(Path.DirectorySeparatorChar.ToString(CultureInfo.InvariantCulture),
+            string fileFullName = string.Join(Path.DirectorySeparatorChar.ToString(CultureInfo.InvariantCulture),
                                        directory, fileName);
-            var warningFileInfo = new FileInfo(fileFullName);
-            if (warningFileInfo.Exists && !appendFile)
+            var resultFileInfo = new FileInfo(fileFullName);
+            if (resultFileInfo.Exists && !appendFile)
             {
-                var attr = warningFileInfo.Attributes;
+                var attr = resultFileInfo.Attributes;
                 // unset read only attribute
                 attr = attr & ~FileAttributes.ReadOnly;
-                warningFileInfo.Attributes = attr;
-                warningFileInfo.Delete();
+                resultFileInfo.Attributes = attr;
+                resultFileInfo.Delete();
             }
 
             if (text.Length != 0)
@@ -626,7 +625,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
 
                 if (!NoCheck)
                 {
-                    bool appendErrorFile = false;
+                    bool appendResultFile = false;
                     ShowProgress("Checking " + fileUsed + ".");
                     // set options
                     manifestChecker.AssemblyUsed = fileUsed;
@@ -645,7 +644,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
                     }
                     if (errorFileDirectories.Contains(Path.GetDirectoryName(fileUsed)))
                     {
-                        appendErrorFile = true;
+                        appendResultFile = true;
                     }
                     else
                     {
@@ -654,10 +653,10 @@ namespace Tornetec.RegFreeApplicationManifestCollector
                     // write warnings to separate file
                     if (WriteWarnings)
                     {
-                        WriteResultFile(warnings, Path.GetDirectoryName(fileUsed), "RegFreeWarnings.txt", appendErrorFile);
+                        WriteResultFile(warnings, Path.GetDirectoryName(fileUsed), "RegFreeWarnings.txt", appendResultFile);
                     }
                     // write errors to separate file
-                    WriteResultFile(errors, Path.GetDirectoryName(fileUsed), "RegFreeErrors.txt", appendErrorFile);
+                    WriteResultFile(errors, Path.GetDirectoryName(fileUsed), "RegFreeErrors.txt", appendResultFile);
                     errors.Clear();
                     warnings.Clear();
                 }
@@ -689,7 +688,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
             }
         }
 
-        private void AddFiles(DirectoryInfo searchDir, string exetoExclude)
+        private void AddFiles(DirectoryInfo searchDir, string exeToExclude)
         {
             if (!searchDir.Exists)
             {
@@ -702,7 +701,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
                 // ignore own Exe when found and
                 if (String.Compare(fileInfo.FullName, fileInfo.FullName.Length - 3,
                     FileFilter, FileFilter.Length - 3, 3, true, CultureInfo.CurrentCulture) == 0 &&
-                    !exetoExclude.Equals(fileInfo.Name, StringComparison.OrdinalIgnoreCase))
+                    !exeToExclude.Equals(fileInfo.Name, StringComparison.OrdinalIgnoreCase))
                 {
                     filesToPatch.Add(fileInfo);
                 }
@@ -727,7 +726,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
         private const string ParameterHelp2 = "help";
         private const string ParameterMsil = "msil";
         private const string ParameterPause = "pause";
-        private const string Parameterquiet = "quiet";
+        private const string ParameterQuiet = "quiet";
         private const string ParameterVerbose = "verbose";
         private const string ParameterNew = "new";
         private const string ParameterNoCheck = "nocheck";

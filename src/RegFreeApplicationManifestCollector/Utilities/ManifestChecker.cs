@@ -36,10 +36,10 @@ namespace Tornetec.Regfree.Utilities
 					ReportProgress("Checking assembly {0}", mainFile.FullName);
 
 					string startDir = Path.GetDirectoryName(mainFile.FullName);
-					MainManifestAssembly currentFileList = new MainManifestAssembly(mainFile);
-					if (currentFileList.Manifest != null)
+					MainManifestAssembly mainManifestAssembly = new MainManifestAssembly(mainFile);
+					if (mainManifestAssembly.Manifest != null)
 					{
-						if (currentFileList.Manifest.dependency == null)
+						if (mainManifestAssembly.Manifest.dependency == null)
 						{
 							ReportResult(string.Format("No dependencies to check found in '{0}'.", mainFile.FullName));
 						}
@@ -50,7 +50,7 @@ namespace Tornetec.Regfree.Utilities
 							List<ManifestAssembly> overallManifests = new List<ManifestAssembly>();
 
 							//// All dependent files found in the manifest are collected for the check...
-							foreach (dependency manifestDependency in currentFileList.Manifest.dependency)
+							foreach (dependency manifestDependency in mainManifestAssembly.Manifest.dependency)
 							{
 								// Only search for private assemblies
 								if (string.IsNullOrEmpty(manifestDependency.dependentAssembly.assemblyIdentity.publicKeyToken))
@@ -76,9 +76,9 @@ namespace Tornetec.Regfree.Utilities
 							CheckMergedManifestContent(overallManifests);
 						}
 
-						if (currentFileList.IsExe)
+						if (mainManifestAssembly.IsExe)
 						{
-							if (currentFileList.Manifest.trustInfo == null)
+							if (mainManifestAssembly.Manifest.trustInfo == null)
 							{
 								ReportErrorResult(string.Format("Trustinfo entry is missing in '{0}' so it will be virtualized in Windows Vista and higher.", mainFile.FullName));
 							}
@@ -89,13 +89,13 @@ namespace Tornetec.Regfree.Utilities
 						}
 						else
 						{
-							if (currentFileList.Manifest.trustInfo != null)
+							if (mainManifestAssembly.Manifest.trustInfo != null)
 							{
 								ReportErrorResult(string.Format("Trustinfo is included in a Dll: '{0}' ", mainFile.FullName));
 							}
 						}
 
-						if (currentFileList.HasExternalManifest && currentFileList.HasInternalManifest)
+						if (mainManifestAssembly.HasExternalManifest && mainManifestAssembly.HasInternalManifest)
 						{
 							ReportErrorResult(string.Format("An external and internal manifest exists for '{0}' only one valid manifest should exist.", mainFile.FullName));
 						}
@@ -367,8 +367,7 @@ namespace Tornetec.Regfree.Utilities
 				}
 
 				// And now we check if somebody else has typelibs defined and forgot to add links in the manifest.
-				RessourceEnumerator typelibEnumerator;
-				typelibEnumerator = new RessourceEnumerator(assemblyToBeChecked.FileName);
+				RessourceEnumerator typelibEnumerator = new RessourceEnumerator(assemblyToBeChecked.FileName);
 
 				int numberOfTypelibs = 0;
 				List<string> availableTypelibs = new List<string>();
@@ -484,9 +483,9 @@ namespace Tornetec.Regfree.Utilities
 		private void ShowUsedAssemblies()
 		{
 			ReportResult("Used assemblies for {0}", this.AssemblyUsed);
-			foreach (string test in dependendFiles)
+			foreach (string fileName in dependendFiles)
 			{
-				ReportResult("\t{0}", test);
+				ReportResult("\t{0}", fileName);
 			}
 		}
 

@@ -59,9 +59,9 @@ namespace Tornetec.Regfree.Utilities
 
         private static bool ResourceLanguageCallBack(IntPtr moduleHandle, IntPtr resourceType, IntPtr resourceName, ushort languageId, IntPtr additionalParam)
         {
-            GCHandle plist = (GCHandle)additionalParam;
+            GCHandle handle = (GCHandle)additionalParam;
 
-            List<Ressource> resources = (List<Ressource>)plist.Target;
+            List<Ressource> resources = (List<Ressource>)handle.Target;
 
             String name = "Not defined";
 
@@ -92,22 +92,20 @@ namespace Tornetec.Regfree.Utilities
 
         private void ReadResources()
         {
-            IntPtr libraryHandle = IntPtr.Zero;
-
-            libraryHandle = NativeMethods.LoadLibraryEx(this.DllName, IntPtr.Zero, LoadLibraryAsDatafile);
+            IntPtr libraryHandle = NativeMethods.LoadLibraryEx(this.DllName, IntPtr.Zero, LoadLibraryAsDatafile);
             NativeMethods.HandleResourceResult(libraryHandle);
 
-            GCHandle plist = GCHandle.Alloc(this.resources);
+            GCHandle handle = GCHandle.Alloc(this.resources);
 
             try
             {
-                NativeMethods.EnumResourceTypes(libraryHandle, ResourceTypeCallBack, (IntPtr)plist);
+                NativeMethods.EnumResourceTypes(libraryHandle, ResourceTypeCallBack, (IntPtr)handle);
 
             }
             finally
             {
                 NativeMethods.FreeLibrary(libraryHandle);
-                plist.Free();
+                handle.Free();
             }
         }
     }
