@@ -242,15 +242,15 @@ namespace torneTec.Regfree.Utilities
             uint resourceType = 0;
             if (filename.ToLower().EndsWith(".exe"))
             {
-                resourceType = 1;
+                resourceType = NativeMethods.RESOURCE_ID_APPLICATION_MANIFEST;
             }
             if (filename.ToLower().EndsWith(".dll"))
             {
-                resourceType = 2;
+                resourceType = NativeMethods.RESOURCE_ID_ASSEMBLY_MANIFEST;
             }
             if (0 != resourceType)
             {
-                byte[] manifest = ResourceSerializer.ReadResource(filename, resourceType, 24);
+                byte[] manifest = ResourceSerializer.ReadResource(filename, resourceType, NativeMethods.RT_MANIFEST);
 
                 if (null != manifest)
                 {
@@ -415,7 +415,7 @@ namespace torneTec.Regfree.Utilities
                 int toAttr = GetPathAttribute(toPath);
 
 
-                StringBuilder path = new StringBuilder(260);
+                StringBuilder path = new StringBuilder(NativeMethods.MAX_PATH);
 
                 NativeMethods.PathRelativePathTo(path, fromPath, fromAttr, toPath, toAttr);
                 relativePath = path.ToString();
@@ -450,14 +450,14 @@ namespace torneTec.Regfree.Utilities
             DirectoryInfo dir = new DirectoryInfo(path);
             if (dir.Exists)
             {
-                attr = 16;
+                attr = NativeMethods.FILE_ATTRIBUTE_DIRECTORY;
             }
             else
             {
                 FileInfo file = new FileInfo(path);
                 if (file.Exists)
                 {
-                    attr = 128;
+                    attr = NativeMethods.FILE_ATTRIBUTE_NORMAL;
                 }
             }
             if (-1 == attr)

@@ -16,7 +16,7 @@ namespace torneTec.Regfree.Utilities {
     /// </summary>
     internal class ManifestCollector : BaseManifestList {
 
-        private const uint ModuleResourceSearch = 1;
+        private const uint ApplicationManifestResourceId = 1;
         private const uint ManifestResourceType = 24;
         private const string OriginalManifestResourceType = "RT_ORIGINAL_MANIFEST_CUSTOM";
 
@@ -102,33 +102,33 @@ namespace torneTec.Regfree.Utilities {
         /// </summary>
         public void Collect() {
             if (!String.IsNullOrEmpty(Executable)) {
-                FileInfo currentExecuatbleFileInfo = new FileInfo(Executable);
+                FileInfo currentExecutableFileInfo = new FileInfo(Executable);
 
-                if (currentExecuatbleFileInfo.Exists) {
-                    ReportProgress("Patching {0}", currentExecuatbleFileInfo.FullName);
+                if (currentExecutableFileInfo.Exists) {
+                    ReportProgress("Patching {0}", currentExecutableFileInfo.FullName);
 
-                    if (IsDotNetAssembly(currentExecuatbleFileInfo.FullName) &&
-                        IsSigned(currentExecuatbleFileInfo.FullName))
+                    if (IsDotNetAssembly(currentExecutableFileInfo.FullName) &&
+                        IsSigned(currentExecutableFileInfo.FullName))
                         ForceExternalManifest = true;
 
                     if (CreateManifest || ForceExternalManifest)
-                        outputManifestFile = currentExecuatbleFileInfo.FullName + ".manifest";
+                        outputManifestFile = currentExecutableFileInfo.FullName + ".manifest";
 
-                    CollectAssemblyManifests(currentExecuatbleFileInfo.DirectoryName);
+                    CollectAssemblyManifests(currentExecutableFileInfo.DirectoryName);
 
                     #region ---- patch/create manifest file ----
 
                     try {
-                        PatchExeManifest(currentExecuatbleFileInfo);
+                        PatchExeManifest(currentExecutableFileInfo);
                     }
                     catch (IOException ioException) {
                         ReportError(String.Format("\nError patching {0} :\n\t{1}",
-                                                  currentExecuatbleFileInfo.FullName,
+                                                  currentExecutableFileInfo.FullName,
                                                   ioException.Message));
                     }
                     catch (Win32Exception win32Exception) {
                         ReportError(String.Format("\nError patching {0} :\n\t{1}",
-                                                  currentExecuatbleFileInfo.FullName,
+                                                  currentExecutableFileInfo.FullName,
                                                   win32Exception.Message));
                     }
 
@@ -366,7 +366,7 @@ namespace torneTec.Regfree.Utilities {
                     ReportProgress("Embedding manifest.");
                     byte[] assemblyManifest = AssemblyConverter.ToByteArray(newExeManifest);
 
-                    ResourceSerializer.WriteRessource(currentExe.FullName, assemblyManifest, ModuleResourceSearch, ManifestResourceType);
+                    ResourceSerializer.WriteRessource(currentExe.FullName, assemblyManifest, ApplicationManifestResourceId, ManifestResourceType);
                     ReportResult("Embedded manifest in '{0}'.", currentExe.FullName);
                 }
 
@@ -417,12 +417,12 @@ namespace torneTec.Regfree.Utilities {
             ReportProgress("Retrieving executable manifest.");
 
             byte[] originalFileBytes = ResourceSerializer.ReadResource(fileName,
-                                                                         ModuleResourceSearch,
+                                                                         ApplicationManifestResourceId,
                                                                          OriginalManifestResourceType);
             if (originalFileBytes == null) {
                 ReportProgress("Using original manifest.");
                 originalFileBytes = ResourceSerializer.ReadResource(fileName,
-                                                                 ModuleResourceSearch,
+                                                                 ApplicationManifestResourceId,
                                                                  ManifestResourceType);
 
                 if (originalFileBytes != null) {
@@ -431,7 +431,7 @@ namespace torneTec.Regfree.Utilities {
 
                         ResourceSerializer.WriteRessource(fileName,
                                                           originalFileBytes,
-                                                          ModuleResourceSearch,
+                                                          ApplicationManifestResourceId,
                                                           OriginalManifestResourceType);
                     }
                 }
