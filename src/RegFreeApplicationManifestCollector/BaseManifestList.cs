@@ -16,7 +16,7 @@ namespace Tornetec.Regfree.Utilities
     /// <summary>
     /// Store state of assembly list update
     /// </summary>
-    private bool updateAssemblies;
+    private bool updateAssemblies = true;
     /// <summary>
     /// Path to search for assemblies
     /// </summary>

@@ -31,7 +31,7 @@ namespace Tornetec.Regfree.Utilities
     /// <returns>Hash of dependency</returns>
     public int GetHashCode(dependency obj)
     {
-      return this.GetIdentity(obj).GetHashCode();
+      return this.GetIdentity(obj)?.GetHashCode() ?? 0;
     }
     /// <summary>
     /// Creates an instance of Dependency comparer

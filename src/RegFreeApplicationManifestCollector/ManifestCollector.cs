@@ -191,7 +191,7 @@ namespace Tornetec.Regfree.Utilities
       //
       try
       {
-        Process p = new Process();
+        using Process p = new Process();
         p.StartInfo.FileName = manifestCollector.RegAsmPath;
         p.StartInfo.CreateNoWindow = true;
         p.StartInfo.UseShellExecute = false;
@@ -269,7 +269,7 @@ namespace Tornetec.Regfree.Utilities
           string result = item.CheckWriteRelativeManifest(Path.GetDirectoryName(mainAssembly.FileName), out error);
           if (null == result)
           {
-            this.ReportError("Error writing manifest {0}: {1}", result, error);
+            this.ReportError("Error writing manifest {0}: {1}", item.FileName, error);
           }
           else if (string.Empty != result)
           {
@@ -350,6 +350,7 @@ namespace Tornetec.Regfree.Utilities
           lock (this)
           {
             this.regasmThreadsRunning++;
+            this.regasmThreadsSync.Reset();
           }
           if (this.UseRegAsmSynchronous)
           {

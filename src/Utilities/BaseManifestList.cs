@@ -20,7 +20,7 @@ namespace torneTec.Regfree.Utilities {
 
         private string executable = String.Empty;
 
-        private string lastSearchPath = String.Empty;
+        private string lastSearchPath;
         private String searchPath = String.Empty;
 
         /// <summary>
@@ -99,8 +99,8 @@ namespace torneTec.Regfree.Utilities {
         /// </summary>
         protected Boolean UpdateAssemblies {
             get {
-                if (!lastSearchPath.Equals(SearchPath,
-                                           StringComparison.OrdinalIgnoreCase)) {
+                if (!String.Equals(lastSearchPath, SearchPath,
+                                   StringComparison.OrdinalIgnoreCase)) {
                     lastSearchPath = searchPath;
                     return (true);
                 }

@@ -84,7 +84,7 @@ namespace Tornetec.Regfree.Utilities {
                     foreach (var innerValue in idMapping[key]) {
                         FileInfo fileInfo = new FileInfo(innerValue);
 
-                        builder.AppendFormat("{0}", fileInfo.Name);
+                        builder.AppendFormat("{0} ", fileInfo.Name);
                     }
                     builder.Append(LineEnding);
                 }
@@ -117,7 +117,7 @@ namespace Tornetec.Regfree.Utilities {
         #region ---- IEnumerable ----
 
         IEnumerator IEnumerable.GetEnumerator() {
-            return ( new EntryEnumerator(idMapping));
+            return ( GetEnumerator());
         }
 
         #endregion

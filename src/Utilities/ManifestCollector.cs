@@ -145,11 +145,10 @@ namespace torneTec.Regfree.Utilities {
             ManifestCollector manifestCollector = (ManifestCollector)values[0];
             String fileName = (String)values[1];
             bool register = (bool)values[2];
-            Process regasmProcess;
             String errors;
 
             try {
-                regasmProcess = new Process();
+                using Process regasmProcess = new Process();
                 regasmProcess.StartInfo.FileName = manifestCollector.RegAsmPath;
                 regasmProcess.StartInfo.CreateNoWindow = true;
                 regasmProcess.StartInfo.UseShellExecute = false;
@@ -315,6 +314,7 @@ namespace torneTec.Regfree.Utilities {
                                 
                                 lock (this) {
                                     regasmThreadsRunning++;
+                                    regasmThreadsSync.Reset();
                                 }
                                 ThreadPool.QueueUserWorkItem(RegasmWorker, new object[] { this, item.FileName, true });
 
@@ -335,6 +335,7 @@ namespace torneTec.Regfree.Utilities {
                         if (doUnregister) {
                             lock (this) {
                                 regasmThreadsRunning++;
+                                regasmThreadsSync.Reset();
                             }
                             ThreadPool.QueueUserWorkItem(RegasmWorker, new object[] { this, item.FileName, false });
 
@@ -455,6 +456,7 @@ namespace torneTec.Regfree.Utilities {
                 List<String> usedAssemblies = new List<String>();
 
                 hasAssembliesCollected = true;
+                collectedManifests.Clear();
                 ReportProgress("Collecting manifests in {0}", searchPath);
 
                 if (IdentifiedFiles != null) {

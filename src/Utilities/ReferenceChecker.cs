@@ -74,7 +74,7 @@ namespace Tornetec.Regfree.Utilities {
 
                     foreach (var entry in missingMappings) {
                         foreach (var value in entry.Value) {
-                            result.AppendFormat("{0,-40} : {1}{2}", value, entry.Key, LineEnding);
+                            result.AppendFormat("{0,-40} : {1}{2}", entry.Key, value, LineEnding);
                         }
                     }
 

@@ -137,8 +137,17 @@ namespace Tornetec.Regfree.Utilities
                     ressourceList = NativeMethods.BeginUpdateResource(fileName, false);
                     NativeMethods.HandleResourceResult(ressourceList);
 
-                    result = NativeMethods.UpdateResource(ressourceList, ressourceTypePtr, resourceIdPtr, langId, null, 0);
-                    NativeMethods.HandleResourceResult(result);
+                    try
+                    {
+                        result = NativeMethods.UpdateResource(ressourceList, ressourceTypePtr, resourceIdPtr, langId, null, 0);
+                        NativeMethods.HandleResourceResult(result);
+                    }
+                    catch (Win32Exception)
+                    {
+                        // release the update handle without writing, so the file is not left locked
+                        NativeMethods.EndUpdateResource(ressourceList, true);
+                        throw;
+                    }
 
                     result = NativeMethods.EndUpdateResource(ressourceList, false);
                     NativeMethods.HandleResourceResult(result);
@@ -148,8 +157,17 @@ namespace Tornetec.Regfree.Utilities
                 ressourceList = NativeMethods.BeginUpdateResource(fileName, false);
                 NativeMethods.HandleResourceResult(ressourceList);
 
-                result = NativeMethods.UpdateResource(ressourceList, ressourceTypePtr, resourceIdPtr, langId, resource, resource.Length);
-                NativeMethods.HandleResourceResult(result);
+                try
+                {
+                    result = NativeMethods.UpdateResource(ressourceList, ressourceTypePtr, resourceIdPtr, langId, resource, resource.Length);
+                    NativeMethods.HandleResourceResult(result);
+                }
+                catch (Win32Exception)
+                {
+                    // release the update handle without writing, so the file is not left locked
+                    NativeMethods.EndUpdateResource(ressourceList, true);
+                    throw;
+                }
 
                 result = NativeMethods.EndUpdateResource(ressourceList, false);
                 NativeMethods.HandleResourceResult(result);

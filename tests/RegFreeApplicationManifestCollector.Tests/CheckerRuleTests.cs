@@ -1,3 +1,4 @@
+using System.Collections;
 using System.IO;
 using System.Linq;
 using CorFlags = System.Reflection.PortableExecutable.CorFlags;
@@ -25,6 +26,9 @@ namespace RegFreeApplicationManifestCollector.Tests
             EntryMapping duplicate = Assert.Single(clsIds);
             Assert.Equal("{1}", duplicate.CheckedValue);
             Assert.Equal(new[] { "a.dll", "b.dll" }, duplicate.Results);
+            IEnumerator entries = ((IEnumerable)clsIds).GetEnumerator();
+            Assert.True(entries.MoveNext() && !entries.MoveNext());
+            Assert.Contains("'{1}': a.dll b.dll", clsIds.Content);
         }
 
         [Fact]
@@ -41,6 +45,7 @@ namespace RegFreeApplicationManifestCollector.Tests
             EntryMapping missing = Assert.Single(proxies);
             Assert.Equal("{P2}", missing.CheckedValue);
             Assert.Equal(new[] { "ITwo", "IThree" }, missing.Results);
+            Assert.Contains("{P2}".PadRight(40) + " : ITwo", proxies.CheckResult);
 
             ReferenceChecker complete = new ReferenceChecker("Missing Type libraries");
             complete.AddSource("{T1}");
@@ -57,6 +62,7 @@ namespace RegFreeApplicationManifestCollector.Tests
             Assert.Equal(comparer.GetHashCode(Dependency("ComLib", "1.0.0.0", null)), comparer.GetHashCode(Dependency("ComLib", "1.0.0.0", null)));
             Assert.False(comparer.Equals(Dependency("ComLib", "1.0.0.0", null), Dependency("ComLib", "2.0.0.0", null)));
             Assert.False(comparer.Equals(Dependency("ComLib", "1.0.0.0", null), Dependency("ComLib", "1.0.0.0", "de-DE")));
+            Assert.Equal(comparer.GetHashCode(new dependency()), comparer.GetHashCode(new dependency { dependentAssembly = new dependentAssembly() }));
         }
 
         internal static dependency Dependency(string name, string version, string language)

@@ -77,6 +77,16 @@ namespace RegFreeApplicationManifestCollector.Tests
             Run("app.exe", "/regfile", "/nocheck");
 
             Assert.StartsWith("REGEDIT4", File.ReadAllText(PathOf("ManagedCom.reg")));
+
+            // two folders in one run: RegAsm is waited for in the second one too
+            foreach (string folder in new[] { "a", "b" })
+            {
+                Directory.CreateDirectory(PathOf(folder));
+                File.Copy(PathOf("app.exe"), PathOf(Path.Combine(folder, "app.exe")));
+                File.Copy(PathOf("ManagedCom.dll"), PathOf(Path.Combine(folder, "ManagedCom.dll")));
+            }
+            Run(Path.Combine("a", "app.exe"), Path.Combine("b", "app.exe"), "/regfile", "/nocheck");
+            Assert.True(File.Exists(PathOf(Path.Combine("b", "ManagedCom.reg"))));
         }
 
         [Fact]

@@ -77,6 +77,26 @@ namespace RegFreeApplicationManifestCollector.Tests
             Assert.IsType<trustInfoV3>(manifest.trustInfo[0]);
             Assert.Equal(Path.Combine("sub", "ComLibB.dll"), AssemblyConverter.FromFile(PathOf("ComLibB.manifest")).file[0].name);
             Assert.Contains("Reason No manifest found.:" + Environment.NewLine + "\t\t" + PathOf("Plain.dll"), output);
+
+            File.Delete(PathOf("ComLibB.manifest"));
+            Directory.CreateDirectory(PathOf("ComLibB.manifest"));
+            Run("app.exe");
+            Assert.Contains("Error writing manifest " + PathOf(Path.Combine("sub", "ComLibB.dll")) + ":", File.ReadAllText(PathOf("RegFreeErrors.txt")));
+        }
+
+        [Fact]
+        public void CollectorGivenABareFileNameFindsTheDllsBesideIt()
+        {
+            string current = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(PathOf("."));
+            try
+            {
+                Assert.Equal(4, new ManifestCollector("app.exe").FilesToProcess);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(current);
+            }
         }
 
         [Fact]
@@ -156,6 +176,11 @@ namespace RegFreeApplicationManifestCollector.Tests
             string output = Run("other", "/filter", "*.exe", "/verbose", "/nocheck");
             Assert.Contains("Collecting for " + Path.Combine(other, "app.exe"), output);
             Assert.Equal(new[] { "ComLibA", "Microsoft.Windows.Common-Controls" }, DependencyNames(Embedded(Path.Combine("other", "app.exe"))));
+
+            // a filter shorter than an extension, and a configuration file saved as plain text
+            Run("other", "/filter", "*", "/nocheck");
+            File.WriteAllText(PathOf("list.rfc"), CommandLineTests.Relative(Path.Combine(other, "app.exe")));
+            Assert.Contains("Collecting for " + Path.Combine(other, "app.exe"), Run("/configfile", "list.rfc", "/nocheck"));
         }
 
         [Fact]

@@ -438,7 +438,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
 
         private static bool CheckConfigurationFileForValidFiles(FileInfo configFile)
         {
-            var lines = File.ReadAllLines(configFile.FullName, Encoding.Unicode).ToList();
+            var lines = File.ReadAllLines(configFile.FullName).ToList();
             return
                 lines.Where(line => !string.IsNullOrEmpty(line))
                      .Select(line => new FileInfo(line))
@@ -700,7 +700,7 @@ namespace Tornetec.RegFreeApplicationManifestCollector
             {
                 // ignore own Exe when found and
                 if (String.Compare(fileInfo.FullName, fileInfo.FullName.Length - 3,
-                    FileFilter, FileFilter.Length - 3, 3, true, CultureInfo.CurrentCulture) == 0 &&
+                    FileFilter, Math.Max(0, FileFilter.Length - 3), 3, true, CultureInfo.CurrentCulture) == 0 &&
                     !exeToExclude.Equals(fileInfo.Name, StringComparison.OrdinalIgnoreCase))
                 {
                     filesToPatch.Add(fileInfo);
